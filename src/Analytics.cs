@@ -1,10 +1,5 @@
 namespace CustomActionManaged
 {
-    public class GeneratedProjectDefines
-    {
-        public static string Changelist = "51826431";
-    }
-
     public class AnalyticsPayload
     {
         public const string ActionStartTemplate =
@@ -194,6 +189,13 @@ namespace CustomActionManaged
             set { upgradingProductCode = value; }
         }
         
+        private string upgradeFound = "N/A";
+        public string UpgradeFound
+        {
+            get { return upgradeFound; }
+            set { upgradeFound = value; }
+        }
+
         private string action = "N/A";
         public string Action
         {

@@ -1,4 +1,4 @@
-using WixToolset.Dtf.WindowsInstaller;
+using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;
@@ -12,7 +12,7 @@ using System.Linq;
 
 namespace CustomActionManaged
 {
-    public class CustomActions
+    public static partial class CustomActions
     {
         /// <summary>
         /// Suffix separating the installer filename from the components of direct linking
@@ -67,22 +67,6 @@ namespace CustomActionManaged
                 result = string.Empty;
                 SessionData.Log("Failed to get custom action data {0}: {1}", PropertyName, e.Message);
             }
-            return result;
-        }
-
-        private static string GetSessionProperty(Session session, string PropertyName)
-        {
-            string result = string.Empty;
-            try 
-            {
-                result = session[PropertyName];
-            }
-            catch(Exception e)
-            {
-                result = string.Empty;
-                session.Log("Failed to get session property {0}: {1}", PropertyName, e.Message);
-            }
-
             return result;
         }
 
@@ -727,7 +711,7 @@ namespace CustomActionManaged
             string analyticsEventData = payload.GetActionEndAnalyticsPayloadString();
 
             TelemetryProvider telem = new TelemetryProvider(sessionId);
-            telem.VersionInfo = payload.ProductVersion;
+            telem.AppVersion = payload.ProductVersion;
 
             if (!telem.SendPost(analyticsEventData, out string error))
             {
@@ -752,7 +736,7 @@ namespace CustomActionManaged
 
             string analyticsEventData = payload.GetActionStartAnalyticsPayloadString();
             TelemetryProvider telem = new TelemetryProvider(sessionId);
-            telem.VersionInfo = payload.ProductVersion;
+            telem.AppVersion = payload.ProductVersion;
             if (!telem.SendPost(analyticsEventData, out string error))
             {
                 session.Log(error);
@@ -777,7 +761,7 @@ namespace CustomActionManaged
             string analyticsEventData = payload.GetActionUpgradeEndAnalyticsPayloadString();
 
             TelemetryProvider telem = new TelemetryProvider(sessionId);
-            telem.VersionInfo = payload.ProductVersion;
+            telem.AppVersion = payload.ProductVersion;
             if (!telem.SendPost(analyticsEventData, out string error))
             {
                 session.Log(error);
@@ -801,7 +785,7 @@ namespace CustomActionManaged
 
             string analyticsEventData = payload.GetActionUpgradeStartAnalyticsPayloadString();
             TelemetryProvider telem = new TelemetryProvider(sessionId);
-            telem.VersionInfo = payload.ProductVersion;
+            telem.AppVersion = payload.ProductVersion;
             if (!telem.SendPost(analyticsEventData, out string error))
             {
                 session.Log(error);

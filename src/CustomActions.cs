@@ -18,7 +18,7 @@ using XSharper.Core;
 
 namespace CustomActionManaged
 {
-    public static class CustomActions
+    public static partial class CustomActions
     {
 
         /// <summary>

@@ -6,8 +6,8 @@ namespace CustomActionManaged
 {
     internal class InternalUtils
     {
-        private static WixToolset.Dtf.WindowsInstaller.Session customActionSession = null;
-        public static WixToolset.Dtf.WindowsInstaller.Session CustomActionSession
+        private static Microsoft.Deployment.WindowsInstaller.Session customActionSession = null;
+        public static Microsoft.Deployment.WindowsInstaller.Session CustomActionSession
         {
             get { return InternalUtils.customActionSession; }
             set { InternalUtils.customActionSession = value; }
