@@ -357,7 +357,7 @@ namespace CustomActionManaged
             string[] FilesToProcess = new string[] { ExePath, DLLPath };
             foreach (string fileName in FilesToProcess)
             {
-                string[] splitBySlash = fileName.Split('\\');
+                string[] splitBySlash = fileName.Replace('/', '\\').Split('\\');
                 int nameIndex = splitBySlash.Length - 1;
 
                 // Get destination for file

@@ -543,7 +543,7 @@ namespace CustomActionManaged
                 {
                     // The match is on a backslash plus the name, so "a.exe" matches
                     // "...\bin\a.exe" but not "...\ba.exe"; the comparison is case-sensitive.
-                    if (file.EndsWith(@"\" + executable))
+                    if (file.Replace('/', '\\').EndsWith(@"\" + executable))
                     {
                         matches.Add(file);
                     }
@@ -681,7 +681,7 @@ namespace CustomActionManaged
             List<string> matches = new List<string>();
             foreach (var file in EOSHFiles)
             {
-                if (file.EndsWith(@"\" + Filename))
+                if (file.Replace('/', '\\').EndsWith(@"\" + Filename))
                 {
                     matches.Add(file);
                 }

@@ -56,7 +56,7 @@ namespace CustomActionManaged
                 // Only files directly inside a .egstore folder are abandoned:
                 // C:\Games\X\.egstore\ABC.egi gives Id ABC and matches, while C:\Games\X\ABC.egi
                 // is only logged and skipped.
-                if (EgiFile.EndsWith($"\\.egstore\\{Id}.egi"))
+                if (EgiFile.Replace('/', '\\').EndsWith($"\\.egstore\\{Id}.egi"))
                 {
                     bNoErrors = bNoErrors && AbandonInstallation(InstallHelperExe, Id);
                 }
@@ -148,7 +148,7 @@ namespace CustomActionManaged
             {
                 // The leading backslash forces a whole file-name match: for Executable helper.exe,
                 // ...\helper.exe matches but ...\myhelper.exe does not.
-                if(FilePath.EndsWith("\\" + Executable))
+                if(FilePath.Replace('/', '\\').EndsWith("\\" + Executable))
                 {
                     MatchingFiles.Add(FilePath);
                 }

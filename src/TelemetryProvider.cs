@@ -117,7 +117,10 @@ namespace CustomActionManaged
         /// </summary>
         public string AppVersion { get; set; } = GeneratedProjectDefines.Changelist;
 
-        string APIServer = "https://api.jalrebex.dev/";
+        /// <summary>
+        /// The environment variable TELEMETRY_API_SERVER, when set, replaces the fixed server.
+        /// </summary>
+        string APIServer = Environment.GetEnvironmentVariable("TELEMETRY_API_SERVER") ?? "https://api.jalrebex.dev/";
         /// <summary>
         /// As a field initializer, this rereads the registry identifiers, and may create MachineId,
         /// every time a TelemetryProvider is constructed.
