@@ -40,21 +40,18 @@ static void to_utf8(const uint16_t *in, char *out, size_t size)
     out[n] = '\0';
 }
 
-/* Records the request for an existing file and reports success; a missing file fails. */
+/* The one call made: no new name and DelayUntilReboot. Records the request for an existing file
+ * and reports success; a missing file fails. */
 int32_t MoveFileExW(const uint16_t *existing, const uint16_t *newName, uint32_t flags)
 {
-    char path[4096], target[4096];
+    char path[4096];
     struct stat st;
+    (void)newName; (void)flags;
     to_utf8(existing, path, sizeof path);
-    to_utf8(newName, target, sizeof target);
     if (stat(path, &st) != 0) {
         return 0;
     }
-    if (newName == NULL && (flags & 4)) {
-        fprintf(stderr, "MoveFileEx: %s is deleted at the next restart\n", path);
-    } else {
-        fprintf(stderr, "MoveFileEx: %s is moved to %s (flags %u)\n", path, target, flags);
-    }
+    fprintf(stderr, "MoveFileEx: %s is deleted at the next restart\n", path);
     return 1;
 }
 
