@@ -137,21 +137,24 @@ namespace CustomActionManaged
                         {
                             ProcessStartInfo launcherProcess = new ProcessStartInfo(launcherFullPath, (Mode).ToLower());
 
-                            Process p = Process.Start(launcherProcess);
-                            while (!p.HasExited)
+                            using (Process p = Process.Start(launcherProcess))
                             {
-                                p.WaitForExit(100);
-                            }
+                                while (!p.HasExited)
+                                {
+                                    p.WaitForExit(100);
+                                }
 
-                            session.Log("Updater exited with code: {0}", p.ExitCode);
-                            if (p.ExitCode != 0)
-                            {
-                                executionSuccessful = false;
+                                session.Log("Updater exited with code: {0}", p.ExitCode);
+                                if (p.ExitCode != 0)
+                                {
+                                    executionSuccessful = false;
+                                }
                             }
                         }
                         catch (Exception e)
                         {
                             session.Log("Failed run updater: {0}", e.Message);
+                            executionSuccessful = false;
                         }
                     }
                     else
@@ -255,21 +258,24 @@ namespace CustomActionManaged
                         ProcessStartInfo launcherProcess = new ProcessStartInfo(launcherFullPath, "-Commandlet=Uninstall -AllApps -Hidden");
                         launcherProcess.WorkingDirectory = LauncherInstallDir; //Sets the working directory so when elevated it doesn't try to launch outside of the install folder.
 
-                        Process p = Process.Start(launcherProcess);
-                        while (!p.HasExited)
+                        using (Process p = Process.Start(launcherProcess))
                         {
-                            p.WaitForExit(100);
-                        }
+                            while (!p.HasExited)
+                            {
+                                p.WaitForExit(100);
+                            }
 
-                        if (p.ExitCode != 0)
-                        {
-                            session.Log("Launcher commandlet exited with code: {0}", p.ExitCode);
-                            executionSuccessful = false;
+                            if (p.ExitCode != 0)
+                            {
+                                session.Log("Launcher commandlet exited with code: {0}", p.ExitCode);
+                                executionSuccessful = false;
+                            }
                         }
                     }
                     catch (Exception e)
                     {
                         session.Log("Failed run commandlet: {0}", e.Message);
+                        executionSuccessful = false;
                     }
                 }
                 else

@@ -262,7 +262,7 @@ namespace CustomActionManaged
                 }
 
                 session.Log("RegisterProductID: ID {0}", productIDValue);
-                string[] registeredProductIDKeys = Utils.RegistryGetSubkeyNames(REGISTRY_BASE + @"RegisteredProducts\");
+                string[] registeredProductIDKeys = Utils.RegistryGetValueNames(REGISTRY_BASE + @"RegisteredProducts\");
                 // Null means the key doesn't exist yet; an ID already listed is left alone, so
                 // repeated installs don't duplicate it.
                 if (registeredProductIDKeys == null || Array.IndexOf(registeredProductIDKeys, productIDValue) == -1)
@@ -803,6 +803,7 @@ namespace CustomActionManaged
             if (!File.Exists(exePath))
             {
                 session.Log("Could not find component on disk. InstallDir: {0} Calculated Path: {1}", installDir, exePath);
+                return ActionResult.Success;
             }
             System.Diagnostics.Process.Start(exePath, "-forcecrash");
             return ActionResult.Success;

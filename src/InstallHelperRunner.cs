@@ -58,7 +58,7 @@ namespace CustomActionManaged
                 // is only logged and skipped.
                 if (EgiFile.Replace('/', '\\').EndsWith($"\\.egstore\\{Id}.egi"))
                 {
-                    bNoErrors = bNoErrors && AbandonInstallation(InstallHelperExe, Id);
+                    bNoErrors = AbandonInstallation(InstallHelperExe, Id) && bNoErrors;
                 }
                 else
                 {

@@ -1,7 +1,8 @@
 /*
  * P/Invoke wrappers over the Win32 registry API that open keys with KEY_WOW64_64KEY, so a 32-bit
  * installer process works in the 64-bit registry view instead of the redirected one. Each method
- * gets a handle, queries a value into a 1024-character buffer and closes the handle in finally.
+ * gets a handle, writes a string value or queries one into a 1024-character buffer and closes the
+ * handle in finally.
  */
 using System;
 using System.Text;
@@ -26,6 +27,9 @@ namespace CustomActionManaged
         public static extern int RegQueryValueEx(int hKey, string lpValueName,
         int lpReserved, ref uint lpType, System.Text.StringBuilder lpData, ref uint lpcbData);
 
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+        static extern int RegSetValueEx(int hKey, string lpValueName, int Reserved, uint dwType, string lpData, uint cbData);
+
         /// <summary>
         /// Predefined Win32 root handles, passed as KeySection.
         /// </summary>
@@ -41,8 +45,8 @@ namespace CustomActionManaged
         public static int WOW64_64Key = (0x0100);
 
         /// <summary>
-        /// Creates the key if it is missing, with write access in the 64-bit view, then reads
-        /// ValueName into a local buffer; the handle is closed even if a call throws.
+        /// Creates the key if it is missing, with write access in the 64-bit view, then writes
+        /// Data to ValueName as a REG_SZ string; the handle is closed even if a call throws.
         /// </summary>
         public static void SetRegKey64(UIntPtr KeySection, string KeyName, string ValueName, string Data)
         {
@@ -53,16 +57,11 @@ namespace CustomActionManaged
                 uint intRet;
                 intRet = RegCreateKeyEx(KeySection, KeyName, IntPtr.Zero, null, 0,
                        WriteKey | WOW64_64Key, IntPtr.Zero, out intKeyHandle, out dispVal);
-                // A return of 0 is ERROR_SUCCESS; any other code skips the query.
+                // A return of 0 is ERROR_SUCCESS; any other code skips the write.
                 if (intRet == 0)
                 {
-                    uint lpType = 0;
-                    uint lpcbData = 1024;
-                    System.Text.StringBuilder SB = new System.Text.StringBuilder(1024);
-
-                    RegQueryValueEx(intKeyHandle, ValueName, 0, ref lpType, SB, ref lpcbData);
-
-                    Data = SB.ToString();
+                    // Type 1 is REG_SZ; the size counts the UTF-16 bytes with the terminating null.
+                    RegSetValueEx(intKeyHandle, ValueName, 0, 1, Data, (uint)(Data.Length + 1) * 2);
                 }
             }
             finally

@@ -24,13 +24,16 @@ namespace Tests
         }
 
         [Fact]
-        public void JalreBexUpdaterAction_FailsWhenTheUpdaterIsMissingOrExitsNonzero()
+        public void JalreBexUpdaterAction_FailsWhenTheUpdaterIsMissingExitsNonzeroOrCannotStart()
         {
             Assert.Equal(ActionResult.Failure, CustomActions.JalreBexUpdaterAction(Data($"InstallDir={Dir};RegisterAction=Register")));
 
             MakeProgram("Launcher/Portal/Binaries/Win32/JalreBexUpdater.exe", 1);
             Assert.Equal(ActionResult.Failure, CustomActions.JalreBexUpdaterAction(Data($"InstallDir={Dir};RegisterAction=Unregister")));
             Assert.StartsWith("JalreBexUpdater.exe|unregister|", Calls().Single());
+
+            MakeFile($"Launcher/Portal/Binaries/{Bits}/JalreBexUpdater.exe");
+            Assert.Equal(ActionResult.Failure, CustomActions.JalreBexUpdaterAction(Data($"InstallDir={Dir};RegisterAction=Register")));
         }
 
         [Fact]

@@ -165,11 +165,17 @@ namespace Tests
         }
 
         [Fact]
-        public void TeardownInstallHelper_WithoutTheHelper_Throws()
+        public void TeardownInstallHelper_ThrowsWithoutTheHelperAndTriesEveryItemAfterAFailure()
         {
             MakeFile("GameA/.egstore/AAA.egi");
+            MakeFile("GameB/.egstore/BBB.egi");
 
             Assert.Throws<Exception>(() => CustomActions.TeardownInstallHelper(Data($"InstallDir={Dir};Executable=Helper.exe")));
+
+            MakeFile("helper/Helper.exe");
+            string log = Log(() => CustomActions.TeardownInstallHelper(Data($"InstallDir={Dir};Executable=Helper.exe")), out ActionResult result);
+            Assert.Equal(ActionResult.Failure, result);
+            Assert.Equal(2, log.Split('\n').Count(line => line.StartsWith("InstallHelperRunner: An unexpected error occurred")));
         }
 
         [Fact]
