@@ -211,6 +211,14 @@ namespace CustomActionManaged
 
         public string Version { get; set; }
 
+        private static string JsonEscape(string Value)
+        {
+            System.Text.StringBuilder Escaped = new System.Text.StringBuilder();
+            foreach (char c in Value ?? "")
+                Escaped.Append(c == '"' || c == '\\' ? "\\" + c : c < ' ' ? string.Format("\\u{0:x4}", (int)c) : c.ToString());
+            return Escaped.ToString();
+        }
+
         public string GetCompactedJsonString(string JsonString)
         {
             string JsonData = JsonString.Replace("    ", "");
@@ -221,60 +229,60 @@ namespace CustomActionManaged
         public string GetActionStartAnalyticsPayloadString()
         {
             string JsonData = GetCompactedJsonString(ActionStartTemplate);
-            JsonData = JsonData.Replace("##LanguageID##", LanguageID);
-            JsonData = JsonData.Replace("##SystemLanguageID##", SystemLanguageID);
-            JsonData = JsonData.Replace("##InstallerName##", InstallerName);
-            JsonData = JsonData.Replace("##ProductCode##", ProductCode);
-            JsonData = JsonData.Replace("##PackageCode##", PackageCode);
-            JsonData = JsonData.Replace("##ProductVersion##", ProductVersion);
-            JsonData = JsonData.Replace("##VersionMsi##", VersionMsi);
-            JsonData = JsonData.Replace("##VersionNT##", VersionNT);
-            JsonData = JsonData.Replace("##WindowsBuild##", WindowsBuild);
-            JsonData = JsonData.Replace("##ServicePackLevel##", ServicePackLevel);
-            JsonData = JsonData.Replace("##ServicePackLevelMinor##", ServicePackLevelMinor);
+            JsonData = JsonData.Replace("##LanguageID##", JsonEscape(LanguageID));
+            JsonData = JsonData.Replace("##SystemLanguageID##", JsonEscape(SystemLanguageID));
+            JsonData = JsonData.Replace("##InstallerName##", JsonEscape(InstallerName));
+            JsonData = JsonData.Replace("##ProductCode##", JsonEscape(ProductCode));
+            JsonData = JsonData.Replace("##PackageCode##", JsonEscape(PackageCode));
+            JsonData = JsonData.Replace("##ProductVersion##", JsonEscape(ProductVersion));
+            JsonData = JsonData.Replace("##VersionMsi##", JsonEscape(VersionMsi));
+            JsonData = JsonData.Replace("##VersionNT##", JsonEscape(VersionNT));
+            JsonData = JsonData.Replace("##WindowsBuild##", JsonEscape(WindowsBuild));
+            JsonData = JsonData.Replace("##ServicePackLevel##", JsonEscape(ServicePackLevel));
+            JsonData = JsonData.Replace("##ServicePackLevelMinor##", JsonEscape(ServicePackLevelMinor));
             JsonData = JsonData.Replace("##MsiRunningElevated##", MsiRunningElevated);
-            JsonData = JsonData.Replace("##Action##", Action);
-            JsonData = JsonData.Replace("##IslandOverride##", IslandOverride);
-            JsonData = JsonData.Replace("##Src##", Src);
-            JsonData = JsonData.Replace("##Pl##", Pl);
-            JsonData = JsonData.Replace("##Version##", Version);
+            JsonData = JsonData.Replace("##Action##", JsonEscape(Action));
+            JsonData = JsonData.Replace("##IslandOverride##", JsonEscape(IslandOverride));
+            JsonData = JsonData.Replace("##Src##", JsonEscape(Src));
+            JsonData = JsonData.Replace("##Pl##", JsonEscape(Pl));
+            JsonData = JsonData.Replace("##Version##", JsonEscape(Version));
             return JsonData;
         }
 
         public string GetActionEndAnalyticsPayloadString()
         {
             string JsonData = GetCompactedJsonString(ActionEndTemplate);
-            JsonData = JsonData.Replace("##ProductCode##", ProductCode);
-            JsonData = JsonData.Replace("##PackageCode##", PackageCode);
-            JsonData = JsonData.Replace("##ProductVersion##", ProductVersion);
-            JsonData = JsonData.Replace("##Action##", Action);
-            JsonData = JsonData.Replace("##IslandOverride##", IslandOverride);
-            JsonData = JsonData.Replace("##Src##", Src);
-            JsonData = JsonData.Replace("##Pl##", Pl);
-            JsonData = JsonData.Replace("##Version##", Version);
+            JsonData = JsonData.Replace("##ProductCode##", JsonEscape(ProductCode));
+            JsonData = JsonData.Replace("##PackageCode##", JsonEscape(PackageCode));
+            JsonData = JsonData.Replace("##ProductVersion##", JsonEscape(ProductVersion));
+            JsonData = JsonData.Replace("##Action##", JsonEscape(Action));
+            JsonData = JsonData.Replace("##IslandOverride##", JsonEscape(IslandOverride));
+            JsonData = JsonData.Replace("##Src##", JsonEscape(Src));
+            JsonData = JsonData.Replace("##Pl##", JsonEscape(Pl));
+            JsonData = JsonData.Replace("##Version##", JsonEscape(Version));
             return JsonData;
         }
 
         public string GetActionUpgradeStartAnalyticsPayloadString()
         {
             string JsonData = GetCompactedJsonString(ActionUpgradeStartTemplate);
-            JsonData = JsonData.Replace("##InstallerName##", InstallerName);
-            JsonData = JsonData.Replace("##ProductCode##", ProductCode);
-            JsonData = JsonData.Replace("##PackageCode##", PackageCode);
-            JsonData = JsonData.Replace("##ProductVersion##", ProductVersion);
-            JsonData = JsonData.Replace("##UpgradingProductCode##", UpgradingProductCode);
-            JsonData = JsonData.Replace("##Action##", Action);
+            JsonData = JsonData.Replace("##InstallerName##", JsonEscape(InstallerName));
+            JsonData = JsonData.Replace("##ProductCode##", JsonEscape(ProductCode));
+            JsonData = JsonData.Replace("##PackageCode##", JsonEscape(PackageCode));
+            JsonData = JsonData.Replace("##ProductVersion##", JsonEscape(ProductVersion));
+            JsonData = JsonData.Replace("##UpgradingProductCode##", JsonEscape(UpgradingProductCode));
+            JsonData = JsonData.Replace("##Action##", JsonEscape(Action));
             return JsonData;
         }
 
         public string GetActionUpgradeEndAnalyticsPayloadString()
         {
             string JsonData = GetCompactedJsonString(ActionUpgradeEndTemplate);
-            JsonData = JsonData.Replace("##ProductCode##", ProductCode);
-            JsonData = JsonData.Replace("##PackageCode##", PackageCode);
-            JsonData = JsonData.Replace("##ProductVersion##", ProductVersion);
-            JsonData = JsonData.Replace("##UpgradingProductCode##", UpgradingProductCode);
-            JsonData = JsonData.Replace("##Action##", Action);
+            JsonData = JsonData.Replace("##ProductCode##", JsonEscape(ProductCode));
+            JsonData = JsonData.Replace("##PackageCode##", JsonEscape(PackageCode));
+            JsonData = JsonData.Replace("##ProductVersion##", JsonEscape(ProductVersion));
+            JsonData = JsonData.Replace("##UpgradingProductCode##", JsonEscape(UpgradingProductCode));
+            JsonData = JsonData.Replace("##Action##", JsonEscape(Action));
             return JsonData;
         }
     }
