@@ -8,9 +8,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The launcher and chainer actions of src/CustomActions.2.cs.
+    /// The launcher and chainer actions of src/CustomActions.Launcher.cs.
     /// </summary>
-    public class CustomActions2Tests : ActionTest
+    public class CustomActionsLauncherTests : ActionTest
     {
         private string Bits => Environment.Is64BitOperatingSystem ? "Win64" : "Win32";
 
