@@ -108,7 +108,7 @@ namespace CustomActionManaged
                 {
                     string launcherFullPath = GenerateLauncherPath(InstallDir, b64BitOS, "JalreBexUpdater.exe");
 
-                    bool directoryExists = true;
+                    bool fileExists = true;
                     if (!File.Exists(launcherFullPath))
                     {
                         session.Log("Could not find updater executable at {0}", launcherFullPath);
@@ -120,16 +120,16 @@ namespace CustomActionManaged
                             if(!File.Exists(launcherFullPath))
                             {
                                 session.Log("Could not find updater executable at fallback path {0}", launcherFullPath);
-                                directoryExists = false;
+                                fileExists = false;
                             }
                         }
                         else
                         {
-                            directoryExists = false;
+                            fileExists = false;
                         }
                     }
 
-                    if (directoryExists)
+                    if (fileExists)
                     {
                         session.Log("Updater executable found. Path: {0}", launcherFullPath);
 
@@ -1038,12 +1038,12 @@ namespace CustomActionManaged
         public static ActionResult SetStartupCmdlineArgs(Session session)
         {
             bool bHasData = false;
-            string outputFileNameNoExtension = GetSessionProperty(session, "OriginalDatabase");
-            if (!string.IsNullOrEmpty(outputFileNameNoExtension))
+            string originalDatabase = GetSessionProperty(session, "OriginalDatabase");
+            if (!string.IsNullOrEmpty(originalDatabase))
             {
                 try
                 {
-                    string InstallerFileName = Path.GetFileNameWithoutExtension(outputFileNameNoExtension);
+                    string InstallerFileName = Path.GetFileNameWithoutExtension(originalDatabase);
                     NormalizeFileName(ref InstallerFileName);
                     if (IsValidFileNameBeginning(InstallerFileName))
                     {
@@ -1144,11 +1144,11 @@ namespace CustomActionManaged
             try
             {
                 string AppName = GetSessionProperty(session, "APPNAME");
-                string appFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+                string desktopFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
 
-                if (!String.IsNullOrEmpty(appFolderPath) && !String.IsNullOrEmpty(AppName) && AppName != "Launcher")
+                if (!String.IsNullOrEmpty(desktopFolderPath) && !String.IsNullOrEmpty(AppName) && AppName != "Launcher")
                 {
-                    string shortcutLocation = Path.Combine(appFolderPath, AppName + ".url");
+                    string shortcutLocation = Path.Combine(desktopFolderPath, AppName + ".url");
 
                     if (File.Exists(shortcutLocation))
                     {

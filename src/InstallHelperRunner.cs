@@ -36,9 +36,9 @@ namespace CustomActionManaged
         public ActionResult Teardown()
         {
             bool bNoErrors = true;
-            CustomDataHelper InstaSafeCustomData = new CustomDataHelper(InstallerSession);
-            string installDir = InstaSafeCustomData.GetValue("InstallDir");
-            string executable = InstaSafeCustomData.GetValue("Executable");
+            CustomDataHelper CustomData = new CustomDataHelper(InstallerSession);
+            string installDir = CustomData.GetValue("InstallDir");
+            string executable = CustomData.GetValue("Executable");
 
             string[] AllFiles = CustomActions.SafeGetFiles(installDir, "*", SearchOption.AllDirectories, true);
             string InstallHelperExe = FindExecutable(executable, AllFiles);
