@@ -86,9 +86,7 @@ namespace CustomActionManaged
         {
             string binaryDestination = Path.Combine("Launcher\\Portal\\Binaries", b64BitFolder ? "Win64" : "Win32");
             string destinationWithInstallDir = Path.Combine(LauncherInstallDir, binaryDestination);
-            string fullLauncherPath = Path.Combine(destinationWithInstallDir, OptionalBinaryName);
-
-            return fullLauncherPath;
+            return Path.Combine(destinationWithInstallDir, OptionalBinaryName);
         }
 
         [CustomAction]
@@ -135,7 +133,7 @@ namespace CustomActionManaged
 
                         try
                         {
-                            ProcessStartInfo launcherProcess = new ProcessStartInfo(launcherFullPath, (Mode).ToLower());
+                            ProcessStartInfo launcherProcess = new ProcessStartInfo(launcherFullPath, Mode.ToLower());
 
                             using (Process p = Process.Start(launcherProcess))
                             {
@@ -868,8 +866,7 @@ namespace CustomActionManaged
                 return string.Empty;
             }
 
-            string DirectLinkingData = InstallerFileName.Substring(DirectLinkingDataIndex + DirectLinkingDataSeparator.Length);
-            return DirectLinkingData;
+            return InstallerFileName.Substring(DirectLinkingDataIndex + DirectLinkingDataSeparator.Length);
         }
 
         private static string[] GetDirectLinkingComponents(Session session, string InstallerFileName)
@@ -1074,8 +1071,7 @@ namespace CustomActionManaged
 
         public static String GetAppLaunchUri(string AppName)
         {
-            string LaunchUri = "com.jalrebex.launcher://apps/" + AppName + "?action=launch";
-            return LaunchUri;
+            return "com.jalrebex.launcher://apps/" + AppName + "?action=launch";
         }
 
         [CustomAction]        
